@@ -34,7 +34,7 @@ namespace printtax
             catch(Exception ex)
             {
                 Console.WriteLine(ex.Message);
-                File.WriteAllBytes(appDir + "\\log.txt", Encoding.UTF8.GetBytes(ex.Message));
+                File.WriteAllBytes(Path.Combine(appDir, "log.txt"), Encoding.UTF8.GetBytes(ex.Message));
                 return false;
             }
             try
@@ -87,7 +87,7 @@ namespace printtax
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
-                File.WriteAllBytes(appDir + "\\log.txt", Encoding.UTF8.GetBytes(ex.Message));
+                File.WriteAllBytes(Path.Combine(appDir, "log.txt"), Encoding.UTF8.GetBytes(ex.Message));
                 return false;
             }
 
@@ -105,7 +105,7 @@ namespace printtax
             {
                 Console.WriteLine("Command line parameters is incomplete");
                 Console.WriteLine(args.Length);
-                File.WriteAllBytes(appDir + "\\log.txt", Encoding.UTF8.GetBytes("Command line parameters is incomplete"));
+                File.WriteAllBytes(Path.Combine(appDir, "log.txt"), Encoding.UTF8.GetBytes("Command line parameters is incomplete"));
                 return;
             }
             string ip = args[0];
