@@ -56,8 +56,9 @@ namespace printtax
 
                 byte[] b64datab = new byte[0x0B];
                 byte[] server_data = new byte[0x5000];
-                stream.Read(b64datab, 0, b64datab.Length);
-                int read = stream.Read(server_data, 0, server_data.Length);
+                stream.ReadExactly(b64datab, 0, b64datab.Length);
+                int read = (b64datab[9] << 8) | b64datab[10];
+                stream.ReadExactly(server_data, 0, read);
                 ICryptoTransform tdes_decryptor = tdes.CreateDecryptor();
                 byte[] server_data_dec1 = tdes_decryptor.TransformFinalBlock(server_data, 0, read);
                 byte[] server_data_dec = new byte[server_data_dec1.Length - 8 - 2];
@@ -78,7 +79,7 @@ namespace printtax
                 stream.Write(data, 0, data.Length);
                 stream.Write(result2, 0, result2.Length);
                
-                stream.Read(b64datab, 0, b64datab.Length);
+                stream.ReadExactly(b64datab, 0, b64datab.Length);
                 client.Close();
                 File.Delete(Path.Combine(appDir,fileName));
                 return true;
@@ -86,6 +87,7 @@ namespace printtax
             }
             catch (Exception ex)
             {
+                client.Close();
                 Console.WriteLine(ex.Message);
                 File.WriteAllBytes(Path.Combine(appDir, "log.txt"), Encoding.UTF8.GetBytes(ex.Message));
                 return false;

@@ -7,21 +7,24 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
 namespace register
 {
 
     class Program
     {
-        // An answer: an 11-byte header (byte 0 the status, 0 done and 1 refused; bytes 1-2 the body's length,
-        // high byte first; the rest 0), then the body.
-        static byte[] answer(byte status, byte[] body)
+        // An answer: an 11-byte header (byte 0 the status, 0 done and 1 refused; bytes 9-10 the body's length,
+        // high byte first; the rest 0), then the body. It goes out in two TCP segments, as a reply may on a network.
+        static void answer(NetworkStream stream, byte status, byte[] body)
         {
             byte[] data = new byte[11 + body.Length];
             data[0] = status;
-            data[1] = (byte)(body.Length >> 8);
-            data[2] = (byte)body.Length;
+            data[9] = (byte)(body.Length >> 8);
+            data[10] = (byte)body.Length;
             Buffer.BlockCopy(body, 0, data, 11, body.Length);
-            return data;
+            stream.Write(data, 0, data.Length / 2);
+            Thread.Sleep(200);
+            stream.Write(data, data.Length / 2, data.Length - data.Length / 2);
         }
         // A request: a 12-byte header (byte 8 the function, bytes 10-11 the body's length, high byte first), then the body.
         static byte[] readRequest(NetworkStream stream)
@@ -50,16 +53,16 @@ namespace register
             }
             if (sent != password)
             {
-                stream.Write(answer(1, new byte[0]));
+                answer(stream, 1, new byte[0]);
                 return;
             }
             var session = TripleDES.Create(); // made with a fresh random key
             string reply = "{\"key\":\"" + Convert.ToBase64String(session.Key) + "\"}";
-            stream.Write(answer(0, tdes.EncryptEcb(Encoding.UTF8.GetBytes(reply), PaddingMode.PKCS7)));
+            answer(stream, 0, tdes.EncryptEcb(Encoding.UTF8.GetBytes(reply), PaddingMode.PKCS7));
 
             byte[] receipt = session.DecryptEcb(readRequest(stream), PaddingMode.PKCS7);
             Console.WriteLine(Encoding.UTF8.GetString(receipt));
-            stream.Write(answer(0, new byte[0]));
+            answer(stream, 0, new byte[0]);
         }
         static void Main(string[] args)
         {
