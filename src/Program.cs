@@ -54,10 +54,10 @@ namespace printtax
                 stream.Write(data, 0, data.Length);
                 stream.Write(result, 0, result.Length);
 
-                byte[] b64datab = new byte[0x0B];
+                byte[] reply_header = new byte[0x0B];
                 byte[] server_data = new byte[0x5000];
-                stream.ReadExactly(b64datab, 0, b64datab.Length);
-                int read = (b64datab[9] << 8) | b64datab[10];
+                stream.ReadExactly(reply_header, 0, reply_header.Length);
+                int read = (reply_header[9] << 8) | reply_header[10];
                 stream.ReadExactly(server_data, 0, read);
                 ICryptoTransform tdes_decryptor = tdes.CreateDecryptor();
                 byte[] server_data_dec1 = tdes_decryptor.TransformFinalBlock(server_data, 0, read);
@@ -79,7 +79,7 @@ namespace printtax
                 stream.Write(data, 0, data.Length);
                 stream.Write(result2, 0, result2.Length);
                
-                stream.ReadExactly(b64datab, 0, b64datab.Length);
+                stream.ReadExactly(reply_header, 0, reply_header.Length);
                 client.Close();
                 File.Delete(Path.Combine(appDir,fileName));
                 return true;
