@@ -67,10 +67,10 @@ namespace printtax
                 // change server provided  new key
                 tdes.Key = newkey;
               
-                byte[] xml_data = File.ReadAllBytes(Path.Combine(appDir, fileName));
+                byte[] json_data = File.ReadAllBytes(Path.Combine(appDir, fileName));
                 ICryptoTransform tdes_encryptor2 = tdes.CreateEncryptor();
 
-                byte[] result2 = tdes_encryptor2.TransformFinalBlock(xml_data, 0, xml_data.Length);
+                byte[] result2 = tdes_encryptor2.TransformFinalBlock(json_data, 0, json_data.Length);
                 data[8] = 4;
                 Int16 len2 = (Int16)result2.Length;
                 byte[] len_bytes2 = BitConverter.GetBytes(len2);
