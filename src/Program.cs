@@ -57,10 +57,10 @@ namespace printtax
                 byte[] reply_header = new byte[0x0B];
                 byte[] server_data = new byte[0x5000];
                 stream.ReadExactly(reply_header, 0, reply_header.Length);
-                int read = (reply_header[9] << 8) | reply_header[10];
-                stream.ReadExactly(server_data, 0, read);
+                int server_data_len = (reply_header[9] << 8) | reply_header[10];
+                stream.ReadExactly(server_data, 0, server_data_len);
                 ICryptoTransform tdes_decryptor = tdes.CreateDecryptor();
-                byte[] server_data_dec1 = tdes_decryptor.TransformFinalBlock(server_data, 0, read);
+                byte[] server_data_dec1 = tdes_decryptor.TransformFinalBlock(server_data, 0, server_data_len);
                 byte[] server_data_dec = new byte[server_data_dec1.Length - 8 - 2];
                 Buffer.BlockCopy(server_data_dec1, 8, server_data_dec, 0, server_data_dec.Length);
                 byte[] newkey = Convert.FromBase64String(Encoding.UTF8.GetString(server_data_dec));
